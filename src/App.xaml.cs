@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace KnockCFG
+{
+    public partial class App : Application
+    {
+    }
+}
