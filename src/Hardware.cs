@@ -111,7 +111,6 @@ namespace KnockCFG
             String name = cmd.Split(' ')[0];
             lastError = "no reply";
             try {
-                port.DiscardInBuffer();
                 port.Write(cmd + "\n");
                 DateTime end = DateTime.Now.AddMilliseconds(REPLY_TIMEOUT);
                 while (DateTime.Now < end) {

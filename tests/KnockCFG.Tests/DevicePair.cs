@@ -21,11 +21,13 @@ public sealed class DevicePair : IDisposable
         Hw.setPortName(dir + "/app");
     }
 
-    // As btn_Connect_Click: open, ping at most twice, read the config, start reporting, clear.
+    // As btn_Connect_Click: open (unless a test did), ping at most twice, read the config, start reporting, clear.
     public int Connect()
     {
-        Hw.ConfigureSerialPort();
-        Hw.OpenSerialPort();
+        if (!Hw.IsOpen()) {
+            Hw.ConfigureSerialPort();
+            Hw.OpenSerialPort();
+        }
         if (!Hw.IsOpen() || (0 != Hw.PingDevice() && 0 != Hw.PingDevice()) || 1 == Hw.readConfigFromDevice()) return 1;
         int ret = Hw.startKnockLevelHandler();
         Hw.clearKnockLevelList();

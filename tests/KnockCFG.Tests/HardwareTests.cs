@@ -144,6 +144,9 @@ public class KnockLevelTests
     public void DeviceLeftReportingConnectsAndTakesSettings()
     {
         using var pair = new DevicePair(new Device(reporting: true));
+        pair.Hw.ConfigureSerialPort();
+        pair.Hw.OpenSerialPort();
+        Thread.Sleep(200); // samples wait before the first ping's reply
         Assert.Equal(0, pair.Connect());
         Assert.Equal(40, pair.Hw.getConfigByName("KnockFrequency"));
         Assert.Equal(0, pair.Hw.configKnockFrequency(41));
