@@ -34,7 +34,7 @@ namespace KnockCFG
         private static readonly Version FIRMWARE_NOISE_REDUCTION = new Version(1, 4);
 
         // true while knock reporting runs; MainWindow's timer resets it when the port is gone
-        public bool _knockloop = false;
+        public volatile bool _knockloop = false;
 
         private SerialPort port = null;
         private String portName = "";
