@@ -121,7 +121,8 @@ namespace KnockCFG
 
         /// <summary>
         /// An empty time list leaves the previous curve on screen. Otherwise the curve is replaced
-        /// each tick, not appended.
+        /// each tick, not appended. It is called from the timer thread, so the drawing is posted to
+        /// the UI thread.
         /// </summary>
         public void updateLineGraph(ZedGraph.ZedGraphControl zg1, double[] graphTime, double[] graphKnock)
         {
@@ -133,15 +134,20 @@ namespace KnockCFG
                 return;
             }
 
-	        myPane.CurveList.Clear();
-            ZedGraph.PointPairList list1 = new ZedGraph.PointPairList(graphTime, graphKnock); 
+            this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Windows.Threading.DispatcherOperationCallback(delegate
+            {
+	            myPane.CurveList.Clear();
+                ZedGraph.PointPairList list1 = new ZedGraph.PointPairList(graphTime, graphKnock); 
 
-	        ZedGraph.LineItem vLineItem = myPane.AddCurve("", list1, System.Drawing.Color.Blue, ZedGraph.SymbolType.Circle);
-	        vLineItem.Line.Width = 1.0F;
+	            ZedGraph.LineItem vLineItem = myPane.AddCurve("", list1, System.Drawing.Color.Blue, ZedGraph.SymbolType.Circle);
+	            vLineItem.Line.Width = 1.0F;
 
-	        zg1.AxisChange();
-	        zg1.Invalidate();
-            zg1.Refresh();
+	            zg1.AxisChange();
+	            zg1.Invalidate();
+                zg1.Refresh();
+
+                return null;
+            }), null);
         }
 
         /// <summary>
@@ -631,7 +637,11 @@ namespace KnockCFG
 		        //reset controls to non online mode, so all configuration can be made
 		        if (true==hw._knockloop) {
 			        hw._knockloop = false;
-			        setConnectStatus(1);
+			        // setConnectStatus changes the Connect button, so it is posted to the UI thread
+			        this.btn_Connect.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Windows.Threading.DispatcherOperationCallback(delegate {
+				        setConnectStatus(1);
+				        return null;
+			        }), null);
 		        }
 		        return;
 	        }
@@ -845,10 +855,12 @@ namespace KnockCFG
 		        this.btn_KnockVolumeUp.IsEnabled = true;
 
 		        v = hw.getConfigByName("KnockVolume");
-		        // Uses the same percentage formula as btn_KnockVolume_Click.
-		        this.lbl_KnockVolumeValue.Content = (100*(v+1)/256.0).ToString("0.0")+"%";
-		        hw.DEBUG("Updating UI for Knock Volume. v == "+v+" == "+this.lbl_KnockVolumeValue.Content);
-		        ui_config.KnockVolume = v;
+		        if (-1 != v) {
+			        // Uses the same percentage formula as btn_KnockVolume_Click.
+			        this.lbl_KnockVolumeValue.Content = (100*(v+1)/256.0).ToString("0.0")+"%";
+			        hw.DEBUG("Updating UI for Knock Volume. v == "+v+" == "+this.lbl_KnockVolumeValue.Content);
+			        ui_config.KnockVolume = v;
+		        }
 	        }
 
 
