@@ -7,10 +7,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
-using System.Windows.Input.StylusPlugIns;
-using System.Windows.Interop;
 
-using System.Windows.Documents.Serialization;
 namespace KnockCFG
 {
     public partial class MainWindow : Window
