@@ -190,8 +190,7 @@ namespace KnockCFG
 	        if (666 == i)
 	        {
                 System.Random r = new System.Random();
-                int x = r.Next(0, 100);
-		        i = x;
+		        i = r.Next(0, 100);
 	        }
 
 	        // Maps the level to the bar's top end. For example, i=50 gives 260-115=145, and i=100
