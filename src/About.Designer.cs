@@ -27,7 +27,7 @@ namespace KnockCFG
             this.lbl_About_SerialNumberValue = new System.Windows.Forms.Label();
             this.lbl_About_HardwareVersion = new System.Windows.Forms.Label();
             this.lbl_About_HardwareVersionValue = new System.Windows.Forms.Label();
-            this.label1 = new System.Windows.Forms.Label();
+            this.lbl_About_SoftwareVersionValue = new System.Windows.Forms.Label();
             this.SuspendLayout();
             // 
             // lbl_About_ProductName
@@ -135,21 +135,21 @@ namespace KnockCFG
             this.lbl_About_HardwareVersionValue.TabIndex = 10;
             this.lbl_About_HardwareVersionValue.Text = "#";
             // 
-            // label1
+            // lbl_About_SoftwareVersionValue
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(136, 96);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(102, 13);
-            this.label1.TabIndex = 11;
-            this.label1.Text = "v1.02 (05-Jan-2013)";
+            this.lbl_About_SoftwareVersionValue.AutoSize = true;
+            this.lbl_About_SoftwareVersionValue.Location = new System.Drawing.Point(136, 96);
+            this.lbl_About_SoftwareVersionValue.Name = "lbl_About_SoftwareVersionValue";
+            this.lbl_About_SoftwareVersionValue.Size = new System.Drawing.Size(102, 13);
+            this.lbl_About_SoftwareVersionValue.TabIndex = 11;
+            this.lbl_About_SoftwareVersionValue.Text = "v1.02 (05-Jan-2013)";
             // 
             // About
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(284, 202);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.lbl_About_SoftwareVersionValue);
             this.Controls.Add(this.lbl_About_HardwareVersionValue);
             this.Controls.Add(this.lbl_About_HardwareVersion);
             this.Controls.Add(this.lbl_About_SerialNumberValue);
@@ -181,6 +181,6 @@ namespace KnockCFG
         private System.Windows.Forms.Label lbl_About_SerialNumberValue;
         private System.Windows.Forms.Label lbl_About_HardwareVersion;
         private System.Windows.Forms.Label lbl_About_HardwareVersionValue;
-        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label lbl_About_SoftwareVersionValue;
     }
 }
